@@ -28,9 +28,9 @@ public class DataModelTests : IDisposable
             NewField("NAME", "Name", FieldTypes.String, new DataRule { DataRuleType = DataRuleType.Required, Expression = "true" }),
             NewField("PRICE", "Price", FieldTypes.Decimal),
             NewField("QTY", "Qty", FieldTypes.Int),
-            NewField("AMOUNT", "Amount", FieldTypes.Decimal, new DataRule { DataRuleType = DataRuleType.Default, Expression = "${PRICE} * ${QTY}" }),
+            NewField("AMOUNT", "Amount", FieldTypes.Decimal, new DataRule { DataRuleType = DataRuleType.Default, Expression = "${price} * ${QTY}" }),
             NewField("REMARK", "Remark", FieldTypes.String,
-                new DataRule { DataRuleType = DataRuleType.Check, Expression = "${QTY} > 100", ErrorTips = "Remark is needed above 100" }),
+                new DataRule { DataRuleType = DataRuleType.Check, Expression = "${qty} > 100", ErrorTips = "Remark is needed above 100" }),
             virtualField);
         await Records.BuildTableAsync(_table.Id);
         await _host.Get<ITableRepository>().PublishAsync(_table.Id);
@@ -74,12 +74,12 @@ public class DataModelTests : IDisposable
         var tableId = await BuildAsync();
         var userId = Guid.NewGuid();
         Thread.CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, userId.ToString()) }));
-        var id = (await Records.InsertAsync(tableId, new() { ["NAME"] = "A", ["QTY"] = 2, ["UNKNOWN"] = "x" })).ToString();
+        var id = (await Records.InsertAsync(tableId, new() { ["NAME"] = "A", ["QTY"] = 2, ["PRICE"] = "", ["UNKNOWN"] = "x" })).ToString();
         Thread.CurrentPrincipal = null;
         var ids = (List<object>)await Records.InsertManyAsync(tableId, new List<Dictionary<string, object>> { new() { ["NAME"] = "B" }, new() { ["NAME"] = "C" } });
 
         var row = await Records.GetAsync(tableId, id);
-        Assert.Equal(2L, row["QTY"]);
+        Assert.Equal((2L, null), (row["QTY"], row["PRICE"]));
         Assert.Equal(id, row["Id"].ToString(), ignoreCase: true);
         Assert.NotNull(row["CreationTime"]);
         Assert.Equal(userId, Guid.Parse(row["CreatorId"].ToString()));

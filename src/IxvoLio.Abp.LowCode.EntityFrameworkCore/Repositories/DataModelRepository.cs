@@ -707,7 +707,8 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
                     var dbField = dbFields.FirstOrDefault(x => x.Name.ToUpper().Equals(fieldName.ToUpper()));
                     if (dbField != null)
                     {
-                        var val = v == null ? null : Convert.ChangeType(v, dbField.Type, CultureInfo.InvariantCulture);
+                        var val = v == null || (v is string s && s.IsNullOrWhiteSpace() && dbField.Type != typeof(string)) ? null
+                            : dbField.Type == typeof(Guid) ? Guid.Parse(v.ToString()) : Convert.ChangeType(v, dbField.Type, CultureInfo.InvariantCulture);
                         dic.Add(fieldName, val);
                     }
                     else
@@ -722,7 +723,8 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
             {
                 if (dbField.Name.ToUpper().Equals(fieldName.ToUpper()))
                 {
-                    var val = v == null ? null : Convert.ChangeType(v, dbField.Type, CultureInfo.InvariantCulture);
+                    var val = v == null || (v is string s && s.IsNullOrWhiteSpace() && dbField.Type != typeof(string)) ? null
+                        : dbField.Type == typeof(Guid) ? Guid.Parse(v.ToString()) : Convert.ChangeType(v, dbField.Type, CultureInfo.InvariantCulture);
 
                     dicDynamicInputs.Add(fieldName, new DynamicData(fieldName, dbField.Type, val));
                     break;
@@ -751,7 +753,7 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
                 foreach (var m in ms.Cast<Match>())
                 {
                     var part = m.Value.Replace("${", "").Replace("}", "").ToUpper();
-                    exp = exp.Replace("${" + part + "}", part);
+                    exp = exp.Replace(m.Value, part);
                 }
 
                 if (await _dynamicEval.Eval<bool>(exp, dicDynamicInputs.Values).ConfigureAwait(false))
@@ -803,7 +805,7 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
                     foreach (var m in ms.Cast<Match>())
                     {
                         var part = m.Value.Replace("${", "").Replace("}", "").ToUpper();
-                        exp = exp.Replace("${" + part + "}", part);
+                        exp = exp.Replace(m.Value, part);
                     }
                     var val = await _dynamicEval.Eval(exp, dynamicVal.Type, dicDynamicInputs.Values).ConfigureAwait(false);
 

@@ -13,7 +13,7 @@ namespace IxvoLio.Abp.LowCode.Extensions
             if (fields == null) { fields = new List<Entities.Field>(); }
             if (withExtendFields)
             {
-                fields.AddRange(LowCodeConsts.ExtendFields);
+                fields = fields.Concat(LowCodeConsts.ExtendFields).ToList();
             }
             Dictionary<string, Entities.Field> m = new Dictionary<string, Entities.Field>();
             foreach (Entities.Field x in fields)
