@@ -20,8 +20,7 @@ namespace IxvoLio.Abp.LowCode.Extensions
             List<IDictionary<string, object>> dics = new List<IDictionary<string, object>>(list.Count());
             foreach (var item in list)
             {
-                IDictionary<string, object> dic = item as IDictionary<string, object>;
-                dics.Add(dic);
+                dics.Add(item as IDictionary<string, object>);
             }
             return dics;
         }
@@ -35,7 +34,7 @@ namespace IxvoLio.Abp.LowCode.Extensions
             {
                 return dtDataTable;
             }
-            ((IEnumerable)(dynamic)items.FirstOrDefault()).Cast<KeyValuePair<string, object>>().Select(p => p.Key).ToList().ForEach(col =>
+            ((IEnumerable)items.FirstOrDefault()).Cast<KeyValuePair<string, object>>().Select(p => p.Key).ToList().ForEach(col =>
             {
                 dtDataTable.Columns.Add(col);
             });
@@ -45,7 +44,7 @@ namespace IxvoLio.Abp.LowCode.Extensions
                 //有列就 添加到datatable的行
                 DataRow dr = dtDataTable.NewRow();
                 //为行的每列赋值
-                ((IEnumerable)(dynamic)data).Cast<KeyValuePair<string, object>>().ToList().ForEach(Col => dr[Col.Key] = Col.Value);
+                ((IEnumerable)data).Cast<KeyValuePair<string, object>>().ToList().ForEach(col => dr[col.Key] = col.Value);
                 //行集合添加当前行
                 dtDataTable.Rows.Add(dr);
             });
