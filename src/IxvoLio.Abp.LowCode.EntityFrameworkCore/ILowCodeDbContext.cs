@@ -13,5 +13,5 @@ public interface ILowCodeDbContext : IEfCoreDbContext
     DbSet<Package> Packages { get; set; }
     DbSet<Table> Tables { get; set; }
     DbSet<Entities.Field> Fields { get; set; }
-    DbSet<Design> Sheets { get; set; }
+    DbSet<Design> Designs { get; set; }
 }

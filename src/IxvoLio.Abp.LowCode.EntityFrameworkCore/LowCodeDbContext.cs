@@ -12,7 +12,7 @@ public class LowCodeDbContext : AbpDbContext<LowCodeDbContext>, ILowCodeDbContex
     public DbSet<Package> Packages { get; set; }
     public DbSet<Table> Tables { get; set; }
     public DbSet<Field> Fields { get; set; }
-    public DbSet<Design> Sheets { get; set; }
+    public DbSet<Design> Designs { get; set; }
 
     public LowCodeDbContext(DbContextOptions<LowCodeDbContext> options) : base(options)
     {

@@ -13,8 +13,6 @@ public class DesignRepository : EfCoreRepository<LowCodeDbContext, Design, Guid>
         : base(dbContextProvider)
     {
     }
-    #region RecordConfigs
-
     public async Task<bool> ExistAsync(Guid tableId, string code, CancellationToken cancellationToken = default)
     {
         var dbSet = await GetDbSetAsync().ConfigureAwait(false);
@@ -44,6 +42,4 @@ public class DesignRepository : EfCoreRepository<LowCodeDbContext, Design, Guid>
         return await dbSet.Where(p => p.TableId.Equals(tableId) && p.Code.Equals(code) && p.IsLatest)
             .ExecuteUpdateAsync(s => s.SetProperty(p => p.IsLatest, false), cancellationToken).ConfigureAwait(false);
     }
-    #endregion
-
 }
