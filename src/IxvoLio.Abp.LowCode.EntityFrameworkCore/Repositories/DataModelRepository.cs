@@ -78,11 +78,11 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
             .Include(t => t.Fields.Where(f => !f.Published && !f.Virtually))
             .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
 
-        var sv = new List<Field>();
-        sv.AddRange(LowCodeConsts.ExtendFields);
-        sv.AddRange(table.Fields);
+        var fields = new List<Field>();
+        fields.AddRange(LowCodeConsts.ExtendFields);
+        fields.AddRange(table.Fields);
         var dbFields = new List<IxvoLio.Abp.RepoDb.DbField>();
-        foreach (var field in sv)
+        foreach (var field in fields)
         {
             var fieldTypeProvider = _fieldTypeProviderManager.Providers.FirstOrDefault(x => x.Id == field.FieldType);
             if (fieldTypeProvider != null)
@@ -96,7 +96,7 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
                                     field.IsPrimary,
                                     field.IsIdentity,
                                     field.DefaultValue,
-                                    (byte)0,
+                                    0,
                                     null,
                                     null,
                                     false,
@@ -543,7 +543,7 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
         if (data.TryGetValue("ID", out var v))
         {
             id = v?.ToString();
-            old = (IDictionary<string, object>)await GetAsync(table.Id, id, null, cancellationToken).ConfigureAwait(false);
+            old = await GetAsync(table.Id, id, null, cancellationToken).ConfigureAwait(false);
             if (old != null) //修改
             {
                 add = false;
@@ -557,7 +557,7 @@ public class DataModelRepository : RepoDbRepository<LowCodeDbContext>, IDataMode
 
         try
         {
-            var dic = await FormatAndVerifyInputDataAsync(table.Fields, dbFields, data, old!).ConfigureAwait(false);
+            var dic = await FormatAndVerifyInputDataAsync(table.Fields, dbFields, data, old).ConfigureAwait(false);
 
             if (add)
             {

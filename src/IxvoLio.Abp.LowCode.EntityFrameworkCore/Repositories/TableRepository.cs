@@ -47,8 +47,8 @@ namespace IxvoLio.Abp.LowCode.Repositories
         /// <returns></returns>
         public async Task<string> GetBuildTableNameAsync(Guid tableId, CancellationToken cancellationToken = default)
         {
-            Table m = await GetAsync(tableId, true, cancellationToken).ConfigureAwait(false);
-            return await GetBuildTableNameAsync(m, cancellationToken).ConfigureAwait(false);
+            Table table = await GetAsync(tableId, true, cancellationToken).ConfigureAwait(false);
+            return await GetBuildTableNameAsync(table, cancellationToken).ConfigureAwait(false);
         }
         /// <summary>
         /// 后去构建后的表名
@@ -65,8 +65,8 @@ namespace IxvoLio.Abp.LowCode.Repositories
         {
             List<Field> fields = new List<Field>();
             fields.AddRange(LowCodeConsts.ExtendFields);
-            var dr = await _fieldRepository.GetListAsync(p => p.TableId.Equals(tableId),false,cancellationToken).ConfigureAwait(false);
-            fields.AddRange(dr);
+            var tableFields = await _fieldRepository.GetListAsync(p => p.TableId.Equals(tableId),false,cancellationToken).ConfigureAwait(false);
+            fields.AddRange(tableFields);
             return fields;
         }
 
@@ -81,9 +81,9 @@ namespace IxvoLio.Abp.LowCode.Repositories
 
         public async Task<Table> FindAsync(string packageNameSpace,string code, CancellationToken cancellationToken = default)
         {
-            var m = await GetDbContextAsync().ConfigureAwait(false);
-            return await (from table in m.Tables.Where(x => x.Code == code)
-                          join package in m.Packages.Where(x => x.NameSpace == packageNameSpace) on table.PackageId equals package.Id
+            var dbContext = await GetDbContextAsync().ConfigureAwait(false);
+            return await (from table in dbContext.Tables.Where(x => x.Code == code)
+                          join package in dbContext.Packages.Where(x => x.NameSpace == packageNameSpace) on table.PackageId equals package.Id
                           select table)
                     .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
         }
